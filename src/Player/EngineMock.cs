@@ -13,9 +13,12 @@ namespace Player
 
         public override bool Start()
         {
+            // A paused mock resumes its own ticker; starting another beside it would report
+            // twice and finish twice.
             if (GetState() == EngineState.PAUSED)
             {
                 _state = EngineState.STARTED;
+                return true;
             }
             // RunSynchronously only runs the delegate until its first await, so Start returns
             // almost immediately and the ticks continue on later continuations.
