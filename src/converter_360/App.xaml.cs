@@ -4,10 +4,6 @@ using log4net;
 using Microsoft.AppCenter;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
-using Prism;
-using Prism.Ioc;
-using Prism.Modularity;
-using Prism.Regions;
 using System;
 using System.Configuration;
 using System.Diagnostics;
@@ -60,6 +56,9 @@ namespace converter_360
             AppCenter.Start("<APPCENTER_APP_SECRET>",
                 typeof(Analytics), typeof(Crashes));
             ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            // The bootstrapper opens the main window in the current UI culture.
+            if (!string.IsNullOrEmpty(Locale))
+                System.Threading.Thread.CurrentThread.CurrentUICulture = new CultureInfo(Locale);
             var bootstrap = new videolistview.WpfNinjectBootstrapper(isTest);
 
             bootstrap.Run(true);

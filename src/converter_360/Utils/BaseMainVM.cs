@@ -12,6 +12,7 @@ using System.Windows;
 using System.Diagnostics;
 using converter_360.Controls;
 using JalteTor.Resources;
+using Localization = JalteTor.Resources.Localization;
 using Prism.Events;
 using System.Runtime.InteropServices.ComTypes;
 using Newtonsoft.Json;
