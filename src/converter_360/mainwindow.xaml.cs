@@ -171,8 +171,9 @@ namespace converter_360
 
         private void DataGrid_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // Selecting a row only opens a preview while no import or export is running.
-            if (VM.Status != GlobalStatus.Idle) return;
+            // Selecting a row only opens a preview while no export is running, when the status
+            // is Importing.
+            if (VM.Status != GlobalStatus.Importing) return;
             var added= e.AddedItems;
             if (added.Count > 0)
             {

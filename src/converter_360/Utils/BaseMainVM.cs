@@ -256,6 +256,7 @@ namespace converter_360.Utils
                 _player = new EngineBase();
 
                 _player.Mode = EngineMode.PLAYER;
+                _player.OnMediaStarted = OnMediaStartedHandler;
                 _player.StopTimeUs = uint.MaxValue;
             }
             // This handler is attached on every open and clears OnMediaProgressed after the first
