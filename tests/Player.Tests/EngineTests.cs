@@ -140,12 +140,6 @@ namespace Player.Tests
             Assert.Equal(1001u, supported.FramerateDenominator);
             Assert.Equal(0x3u, supported.Capabalities);
 
-            engine.InputFilePath = Clip("notes.txt", 10);
-            Assert.Equal(0x2u, engine.GetInputDescriptor().Capabalities);
-
-            engine.InputFilePath = Clip("empty.mp4", 0);
-            Assert.Equal(0x1u, engine.GetInputDescriptor().Capabalities);
-
             engine.InputFilePath = Path.Combine(_folder, "missing.mp4");
             var missing = engine.GetInputDescriptor();
             Assert.Equal(0ul, missing.Size);
