@@ -10,6 +10,9 @@ namespace Player
     public class EngineMock : EngineBase
     {
         private EngineState _state = EngineState.STOPPED;
+        // Each fresh Start and each Stop begins a new run; a ticker whose run is no longer the
+        // current one ends without reporting.
+        private volatile int _run;
 
         public override bool Start()
         {
@@ -20,6 +23,7 @@ namespace Player
                 _state = EngineState.STARTED;
                 return true;
             }
+            var run = ++_run;
             // RunSynchronously only runs the delegate until its first await, so Start returns
             // almost immediately and the ticks continue on later continuations.
             var t = new Task(async () =>
@@ -36,6 +40,10 @@ namespace Player
                     else
                     {
                         await Task.Delay(10);
+                        if (run != _run)
+                        {
+                            return;
+                        }
                         // Reports progress 0 through 100 out of 100; it throws if no handler has
                         // been assigned.
                         OnMediaProgressed(i, 100);
@@ -56,6 +64,7 @@ namespace Player
 
         public override void Stop()
         {
+            _run++;
             _state = EngineState.STOPPED;
         }
 

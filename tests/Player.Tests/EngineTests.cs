@@ -191,5 +191,37 @@ namespace Player.Tests
             Assert.Equal(Enumerable.Range(0, 101).Select(i => (ulong)i), ticks);
             mock.Release();
         }
+
+        [Fact]
+        public void MockStoppedAndStartedAgainFinishesOnceAndReportsNothingAfterRelease()
+        {
+            var ticks = new List<ulong>();
+            var finished = new SemaphoreSlim(0);
+            var mock = new EngineMock();
+            mock.OnMediaProgressed += (i, total) => { lock (ticks) ticks.Add(i); };
+            mock.OnMediaFinished += () => finished.Release();
+
+            // BaseMainVM.ProcessFile stops and starts the export engine at once for each file.
+            Assert.True(mock.Start());
+            Thread.Sleep(100);
+            mock.Stop();
+            int first;
+            lock (ticks) first = ticks.Count;
+            Assert.True(mock.Start());
+            Assert.True(finished.Wait(Wait));
+            Thread.Sleep(200);
+            Assert.Equal(0, finished.CurrentCount);
+            Assert.Equal(Enumerable.Range(0, 101).Select(i => (ulong)i), ticks.Skip(first));
+
+            Assert.True(mock.Start());
+            Thread.Sleep(100);
+            mock.Release();
+            Thread.Sleep(50);
+            int released;
+            lock (ticks) released = ticks.Count;
+            Thread.Sleep(200);
+            Assert.Equal(released, ticks.Count);
+            Assert.Equal(0, finished.CurrentCount);
+        }
     }
 }
