@@ -169,14 +169,21 @@ namespace Player.Tests
             engine.Release();
         }
 
+        // Wired the way BaseMainVM.ProcessFile wires the export engine, which the test mode binds to the mock.
+        private static EngineMock Mock(List<ulong> ticks, SemaphoreSlim finished)
+        {
+            var mock = new EngineMock();
+            mock.OnMediaProgressed += (i, total) => { lock (ticks) ticks.Add(i * 100 / total); };
+            mock.OnMediaFinished += () => finished.Release();
+            return mock;
+        }
+
         [Fact]
         public void MockReportsZeroToHundredAndFinishesOnceAcrossAPause()
         {
             var ticks = new List<ulong>();
             var finished = new SemaphoreSlim(0);
-            var mock = new EngineMock();
-            mock.OnMediaProgressed += (i, total) => { lock (ticks) ticks.Add(i * 100 / total); };
-            mock.OnMediaFinished += () => finished.Release();
+            var mock = Mock(ticks, finished);
 
             Assert.True(mock.Start());
             Thread.Sleep(100);
@@ -197,9 +204,7 @@ namespace Player.Tests
         {
             var ticks = new List<ulong>();
             var finished = new SemaphoreSlim(0);
-            var mock = new EngineMock();
-            mock.OnMediaProgressed += (i, total) => { lock (ticks) ticks.Add(i); };
-            mock.OnMediaFinished += () => finished.Release();
+            var mock = Mock(ticks, finished);
 
             // BaseMainVM.ProcessFile stops and starts the export engine at once for each file.
             Assert.True(mock.Start());
