@@ -33,6 +33,9 @@ namespace Player
         private IntPtr m_Handle;
         private EngineState m_State;
         private EngineSettings m_Settings;
+        // The delegates last handed to native code, kept apart from the public fields, which a
+        // caller may reassign while native code can still call the ones given at Start.
+        private Delegate[] m_Callbacks;
 
         public EngineMode Mode;
         /// <summary>
@@ -366,8 +369,9 @@ namespace Player
 
             ssdk_engine_set_config_mode(m_Handle, Mode);
             // The native side keeps function pointers built from these delegates; the delegate
-            // objects must stay referenced (here by the public fields) or the garbage collector
-            // may reclaim them while native code can still call them.
+            // objects must stay referenced (here by m_Callbacks) or the garbage collector may
+            // reclaim them while native code can still call them.
+            m_Callbacks = new Delegate[] { OnErrorOccurred, OnMediaStarted, OnMediaProgressed, OnMediaFinished };
             ssdk_engine_set_config_error_occurred_callback(m_Handle, OnErrorOccurred);
             ssdk_engine_set_config_media_started_callback(m_Handle, OnMediaStarted);
             ssdk_engine_set_config_media_progressed_callback(m_Handle, OnMediaProgressed);

@@ -68,6 +68,24 @@ namespace Player.Tests
         }
 
         [Fact]
+        public void CallbackReassignedWhileStartedLeavesTheRegisteredOneAlive()
+        {
+            var progress = new List<ulong>();
+            var finished = new SemaphoreSlim(0);
+            var engine = Exporter(Clip("clip.360", 100_000), Path.Combine(_folder, "clip.mp4"), progress, finished, new List<uint>());
+
+            Assert.True(engine.Start());
+            // Takes effect at the next Start; until then the native side calls the delegate given to this one.
+            engine.OnMediaProgressed = (us, duration) => { };
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            Assert.True(finished.Wait(Wait));
+            lock (progress) Assert.Equal(100ul, progress.Last());
+            engine.Release();
+        }
+
+        [Fact]
         public void ExportThatCannotWriteItsOutputReportsAnErrorInsteadOfFinishing()
         {
             var finished = new SemaphoreSlim(0);
