@@ -83,8 +83,8 @@ namespace converter_360
             if (args.Contains("test"))
                 isTest = true;
 
-            if (args.Any(s => s.Contains("locale")))
-                Locale = args.FirstOrDefault(s => s.Contains("locale")).Split('=')[1];
+            if (args.Any(s => s.StartsWith("locale=")))
+                Locale = args.FirstOrDefault(s => s.StartsWith("locale=")).Split('=')[1];
             
             var app = new App();
             app.Run();

@@ -1,4 +1,5 @@
 using System;
+using System.Windows;
 using System.Windows.Data;
 
 namespace converter_360
@@ -11,7 +12,9 @@ namespace converter_360
         {
             
             // values[0] is a percentage and values[1] is a full size. For example, 25 and 200 give
-            // 50.
+            // 50. Until both bindings resolve, the target keeps its default.
+            if (values[0] == DependencyProperty.UnsetValue || values[1] == DependencyProperty.UnsetValue)
+                return DependencyProperty.UnsetValue;
             return double.Parse(values[0].ToString()) / 100*double.Parse(values[1].ToString());
             
         }

@@ -91,6 +91,9 @@ namespace converter_360
             }
         }
 
+        [DllImport("ole32.dll")]
+        private static extern int CreateStreamOnHGlobal(IntPtr hGlobal, bool fDeleteOnRelease, out System.Runtime.InteropServices.ComTypes.IStream stream);
+
         private void UIElement_OnDrop(object sender, System.Windows.DragEventArgs e)
         {
             // Ordinary file drops supply paths, so the stream route below is skipped.
@@ -130,7 +133,7 @@ namespace converter_360
 		    
 		    formatetc.ptd = new IntPtr(0);
             
-		    formatetc.tymed = TYMED.TYMED_HGLOBAL | TYMED.TYMED_ISTREAM | TYMED.TYMED_ISTORAGE;
+		    formatetc.tymed = TYMED.TYMED_HGLOBAL | TYMED.TYMED_ISTREAM;
 
 		    var listOfStreams= new List<System.Runtime.InteropServices.ComTypes.IStream>();
 		    STGMEDIUM medium = new STGMEDIUM();
@@ -140,12 +143,21 @@ namespace converter_360
             {
                  formatetc.lindex = i;
                 file.GetData(ref formatetc, out medium);
-               
-                var stream = (System.Runtime.InteropServices.ComTypes.IStream)Marshal.GetObjectForIUnknown(medium.unionmember);
+                System.Runtime.InteropServices.ComTypes.IStream stream;
+                // Contents in global memory are read through a stream over it, which frees the
+                // memory on release unless the source keeps it.
+                if (medium.tymed == TYMED.TYMED_HGLOBAL)
+                {
+                    Marshal.ThrowExceptionForHR(CreateStreamOnHGlobal(medium.unionmember, medium.pUnkForRelease == null, out stream));
+                }
+                else
+                {
+                    stream = (System.Runtime.InteropServices.ComTypes.IStream)Marshal.GetObjectForIUnknown(medium.unionmember);
 
-                // The runtime wrapper created for the stream holds its own reference, so the
-                // reference returned in the medium is dropped here.
-                Marshal.Release(medium.unionmember);
+                    // The runtime wrapper created for the stream holds its own reference, so the
+                    // reference returned in the medium is dropped here.
+                    Marshal.Release(medium.unionmember);
+                }
                 listOfStreams.Add(stream);
             }
             VM.AddFiles(listOfStreams.ToArray());

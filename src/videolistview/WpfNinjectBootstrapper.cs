@@ -16,7 +16,7 @@ namespace videolistview
             // The aggregator is bound as a singleton so that every consumer resolving
             // IEventAggregator shares one event bus.
             Kernel.Bind<IEventAggregator>().To<EventAggregator>().InSingletonScope();
-            var eventAggregator = Kernel.Get<EventAggregator>();
+            var eventAggregator = Kernel.Get<IEventAggregator>();
             
             // The main view model is a singleton built with the kernel itself, so it can resolve
             // further objects at runtime.

@@ -576,6 +576,14 @@ namespace converter_360.Utils
                         return;
                     }
                     Files.Clear();
+                    // The export queue empties with the list, and a running export ends as when
+                    // its file is removed.
+                    FilesQueue?.Clear();
+                    if (FileToProcess != null)
+                    {
+                        FilesComplete--;
+                        ProcessNextFile();
+                    }
                     if(_player != null)
                     {
                         CloseMedia();
@@ -950,19 +958,19 @@ namespace converter_360.Utils
             if(timecode != null)
             {
                 var times = timecode.Split(':');
-                // Null, more than three parts, or any empty part falls back to defaultUs. A
-                // non-numeric part makes uint.Parse throw.
+                // Null, more than three parts, or any empty or non-numeric part falls back to
+                // defaultUs.
                 if (times.Length <= scalars.Length)
                 {
                     result = 0;
                     foreach (var time in times)
                     {
-                        if(time.Length == 0)
+                        if(time.Length == 0 || !uint.TryParse(time, out uint value))
                         {
                             result = defaultUs;
                             break;
                         }
-                        result += uint.Parse(time) * scalars[index++];
+                        result += value * scalars[index++];
                     }
                 }
             }
@@ -972,9 +980,6 @@ namespace converter_360.Utils
         public virtual void StartProcessing()
         {
             CloseMedia();
-            // Reset on every run, so the overwrite question is asked at most once per run and its
-            // answer then applies to every later file.
-            FileOverwritePolicy = OverwritePolicy.NotSet;
 
             Status = GlobalStatus.Exporting;
             // A paused export is only resumed. The queue, counters and policy are kept, and no new
@@ -984,6 +989,9 @@ namespace converter_360.Utils
                 _engineBase.Start();
                 return;
             }
+            // Reset on every run, so the overwrite question is asked at most once per run and its
+            // answer then applies to every later file.
+            FileOverwritePolicy = OverwritePolicy.NotSet;
             FilesComplete = 0;
             TotalPercentComplete = 0;
             FilesQueue = new List<IFile>(Files);
@@ -1003,6 +1011,8 @@ namespace converter_360.Utils
             Action<ulong, ulong> onProgress = null;
             Action<uint> onError = null;
 
+            // A stopped run's engine is released before the new run's engine replaces it.
+            _engineBase?.Release();
             _engineBase = Kernel.Get<EngineBase>();
 
             _engineBase.Mode = EngineMode.EXPORTER;
