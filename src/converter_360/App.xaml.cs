@@ -71,8 +71,8 @@ namespace converter_360
             // Whatever the launch dir, it must be changed to the executable's dir so relative path can be used
             var codeBase = Assembly.GetExecutingAssembly().CodeBase;
             string path = new Uri(codeBase).LocalPath;
-            var oui = Path.GetDirectoryName(path);
-            Directory.SetCurrentDirectory(oui);
+            var directory = Path.GetDirectoryName(path);
+            Directory.SetCurrentDirectory(directory);
 
             if (args != null && args.Length != 0)
             { 

@@ -25,13 +25,13 @@ namespace converter_360
     public partial class MainWindow
     {
         public IEventAggregator EventAggregator { get; set; }
-        public MainWindow(BaseMainVM baseMainMv, EventAggregator eventAggregator = null)
+        public MainWindow(BaseMainVM baseMainVM, EventAggregator eventAggregator = null)
         {
             
             
             InitializeComponent();
-            VM = baseMainMv;
-            EventAggregator = baseMainMv.EventAggregator;
+            VM = baseMainVM;
+            EventAggregator = baseMainVM.EventAggregator;
             DataContext = VM; 
             PreviewHost.LayoutUpdated += PreviewHost_LayoutUpdated;
             // Both opening and loading a preview show the popup together with the host, so the two
@@ -108,22 +108,22 @@ namespace converter_360
 
             // A FileGroupDescriptorW stream starts with a 4-byte item count. Virtual files, such
             // as items on a camera, arrive this way with no file paths.
-            byte[] dataEx = new byte[4];
-            System.IO.MemoryStream d2 = (System.IO.MemoryStream)e.Data.GetData("FileGroupDescriptorW");
-            if (d2 == null)
+            byte[] countBytes = new byte[4];
+            System.IO.MemoryStream groupDescriptor = (System.IO.MemoryStream)e.Data.GetData("FileGroupDescriptorW");
+            if (groupDescriptor == null)
             {
                 return;
             }
-            d2.Read(dataEx, 0, dataEx.Length);
-            d2.Close();
-            uint length = System.BitConverter.ToUInt32(dataEx, 0);
+            groupDescriptor.Read(countBytes, 0, countBytes.Length);
+            groupDescriptor.Close();
+            uint length = System.BitConverter.ToUInt32(countBytes, 0);
             // A zero count means there is nothing to request.
             if (length == 0)
             {
                 return;
             }
 
-            IDataObject file = e.Data as IDataObject;
+            IDataObject dataObject = e.Data as IDataObject;
 
             FORMATETC formatetc = new FORMATETC();
 		    
@@ -131,7 +131,7 @@ namespace converter_360
 		    
 		    formatetc.dwAspect = DVASPECT.DVASPECT_CONTENT;
 		    
-		    formatetc.ptd = new IntPtr(0);
+		    formatetc.ptd = IntPtr.Zero;
             
 		    formatetc.tymed = TYMED.TYMED_HGLOBAL | TYMED.TYMED_ISTREAM;
 
@@ -142,7 +142,7 @@ namespace converter_360
             for (int i = 0; i < length; i++)
             {
                  formatetc.lindex = i;
-                file.GetData(ref formatetc, out medium);
+                dataObject.GetData(ref formatetc, out medium);
                 System.Runtime.InteropServices.ComTypes.IStream stream;
                 // Contents in global memory are read through a stream over it, which frees the
                 // memory on release unless the source keeps it.
