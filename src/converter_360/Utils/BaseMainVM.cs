@@ -193,10 +193,9 @@ namespace converter_360.Utils
                 HorizonLevel = HorizonLevel,
                 NorthLock = NorthLock
             };
-            var f = new FileInfo(setttingsPath);
             // Creates the settings folder if it is missing, because WriteAllText does not create
             // directories.
-            f.Directory.Create();
+            new FileInfo(setttingsPath).Directory.Create();
 
             System.IO.File.WriteAllText(setttingsPath, JsonConvert.SerializeObject(save));
             Server.Unregister();
@@ -409,13 +408,13 @@ namespace converter_360.Utils
                 AddFiles(dcf.ImportedFiles.ToArray());
         }
 
-        public void AddFiles(String[] getData)
+        public void AddFiles(String[] paths)
         {
             // The failure list and decode flag cover only this batch.
             FailingFiles.Clear();
             _isDecodeSupported = true;
             var engine = Kernel.Get<EngineBase>();
-            getData.ToList().ForEach(s =>
+            paths.ToList().ForEach(s =>
             {
                 string[] names = s.Split('\\');
 
@@ -460,7 +459,7 @@ namespace converter_360.Utils
                     Location = s,
                     OutputPath = s,
                     Resolution = "5.6k",
-                    Framerate = (uint)Math.Round((double)info.FramerateNumerator / (double)info.FramerateDenominator) + " fps",
+                    Framerate = (uint)Math.Round((double)info.FramerateNumerator / info.FramerateDenominator) + " fps",
                     Size = Math.Round(info.Size / 1024.0 / 1024.0, 2) + " Mb",
                     Status = FileStatus.Original
                 };
@@ -1057,12 +1056,12 @@ namespace converter_360.Utils
             {
                 if (FileToProcess != null)
                 {
-                    double progress = (double)us / (double)durationUs;
+                    double progress = (double)us / durationUs;
                     FileToProcess.Progress = (uint)(progress * 100);
                     // Whole-run progress counts completed files plus the current file's fraction.
                     // For example, with 2 of 4 done and the current file at 50%, (2 + 0.5) / 4 ×
                     // 100 = 62.5, stored as 62.
-                    TotalPercentComplete = (uint)(((double)FilesComplete + progress) / (double)Files.Count * 100);
+                    TotalPercentComplete = (uint)((FilesComplete + progress) / Files.Count * 100);
                 }
             };
 
